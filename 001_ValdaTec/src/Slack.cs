@@ -345,7 +345,7 @@ namespace ValdaTec
         {
             try
             {
-                var client = new RestClient("https://api.keygen.sh/v1/accounts/YOUR_KEYGEN_ACCOUNT_ID");
+                var client = new RestClient(System.Environment.GetEnvironmentVariable("KEYGEN_ACCOUNT_URL") ?? "https://api.keygen.sh/v1/accounts/YOUR_KEYGEN_ACCOUNT_ID");
 
                 var request = new RestRequest("licenses/actions/validate-key", Method.Post);
                 request.AddHeader("Content-Type", "application/vnd.api+json");
@@ -422,7 +422,7 @@ namespace ValdaTec
         {
             try
             {
-                var client = new RestClient("https://api.keygen.sh/v1/accounts/YOUR_KEYGEN_ACCOUNT_ID");
+                var client = new RestClient(System.Environment.GetEnvironmentVariable("KEYGEN_ACCOUNT_URL") ?? "https://api.keygen.sh/v1/accounts/YOUR_KEYGEN_ACCOUNT_ID");
 
                 var request = new RestRequest("machines", Method.Post);
                 request.AddHeader("Content-Type", "application/vnd.api+json");

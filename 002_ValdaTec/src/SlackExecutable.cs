@@ -75,8 +75,8 @@ namespace ValdaTec
                     Console.WriteLine("Slack Error Channel: " + slackChannel);
                     Console.WriteLine("Slack Error Message: " + slackMessage);
 
-					// response is passed by ref so PostMessage can fill it; it starts as null.
-					retVal = slack.PostMessage(slackChannel, slackMessage, ref response); 
+					// response is passed as out, so PostMessage fills it with the new message's ts.
+					retVal = slack.PostMessage(slackChannel, slackMessage, out response); 
 					Console.WriteLine("PostMessage: {0}", retVal);
                 }
                 else
