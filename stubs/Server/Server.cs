@@ -30,7 +30,7 @@ namespace StandIn
         {
             _prefix = "http://127.0.0.1:" + port + "/";
             _listener.Prefixes.Add(_prefix);
-            _workspace = JObject.Parse(System.IO.File.ReadAllText(workspaceFile));
+            _workspace = JObject.Parse(File.ReadAllText(workspaceFile));
         }
 
         public static void Main(string[] args)
