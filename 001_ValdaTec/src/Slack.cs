@@ -28,6 +28,7 @@ namespace ValdaTec
     [ComVisible(true)]
     public class Slack : ISlack
     {
+        private static ResolveEventHandler assemblyResolve;
         private SlackApiClient slackApiClient;
         private string _license_key;
         private string _slack_token;
@@ -72,7 +73,9 @@ namespace ValdaTec
             // Dependencies are loaded from this assembly's own folder, because a COM host resolves
             // assemblies relative to its own executable and would otherwise fail to find them.
             // Names outside the list return null, so normal probing still applies to them.
-            AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
+            // Each instance replaces the handler of the one before, so only one stays registered.
+            AppDomain.CurrentDomain.AssemblyResolve -= assemblyResolve;
+            AppDomain.CurrentDomain.AssemblyResolve += assemblyResolve = (sender, args) =>
             {
                 Assembly foundAssembly = null;
 
@@ -95,7 +98,7 @@ namespace ValdaTec
                     assemblyName.Contains("System.Text.Encodings.Web") ||
                     assemblyName.Contains("System.Text.Json") ||
                     assemblyName.Contains("System.Threading.Tasks.Extensions") ||
-                    assemblyName.Contains("System.Value.Tuple") ||
+                    assemblyName.Contains("System.ValueTuple") ||
                     assemblyName.Contains("WebSocket4Net"))
                   
                 {
@@ -142,7 +145,7 @@ namespace ValdaTec
                 foreach (AssemblyName assembly in assemblies)
                 {
                     _assemblynames.Add(assembly.FullName);
-                    _assemblypaths.Add(assembly.CodeBase);
+                    _assemblypaths.Add(Assembly.Load(assembly).Location);
                 }
                 assemblynames = _assemblynames.ToArray();
                 assemblypaths = _assemblypaths.ToArray();
