@@ -210,8 +210,7 @@ namespace ValdaTec
         {
             string result = string.Empty;
             string json_file = string.Empty;
-            // Despite its name, this variable holds the configuration file name, not a key.
-            string license_key = "slack.json";
+            string config_filename = "slack.json";
 
             string key = string.Empty;
             string token = string.Empty;
@@ -224,20 +223,20 @@ namespace ValdaTec
 
             try
             {
-                json_file = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + license_key;
+                json_file = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + config_filename;
                 if (System.IO.File.Exists(json_file))
                 {
-                    JObject _e = JObject.Parse(System.IO.File.ReadAllText(json_file));
+                    JObject config = JObject.Parse(System.IO.File.ReadAllText(json_file));
 
                     // A key missing from the JSON yields null, and the null is passed on unchanged
                     // to the licence check and the client constructor.
-                    key = (string)_e.GetValue("licensekey");
-                    token = (string)_e.GetValue("token");
-                    name = (string)_e.GetValue("name");
-                    icon = (string)_e.GetValue("icon");
-                    emoji = (string)_e.GetValue("emoji");
-                    error_channel = (string)_e.GetValue("errorchannel");
-                    error_message = (string)_e.GetValue("errormessage");
+                    key = (string)config.GetValue("licensekey");
+                    token = (string)config.GetValue("token");
+                    name = (string)config.GetValue("name");
+                    icon = (string)config.GetValue("icon");
+                    emoji = (string)config.GetValue("emoji");
+                    error_channel = (string)config.GetValue("errorchannel");
+                    error_message = (string)config.GetValue("errormessage");
                 }
                 else
                 {
