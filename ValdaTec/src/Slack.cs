@@ -608,7 +608,7 @@ namespace ValdaTec
                     {
                         HeaderBlock headerblock = new HeaderBlock
                         {
-                            Text = (PlainText)obj["text"]["text"]?.ToString()
+                            Text = obj["text"]["text"]?.ToString()
                         };
 
                         blocks.Add(headerblock);
@@ -651,11 +651,11 @@ namespace ValdaTec
 
                             if (text_type == "mrkdwn")
                             {
-                                btext.Text = (Markdown)new Markdown("") { Text = obj["text"]["text"].ToString() };
+                                btext.Text = new Markdown("") { Text = obj["text"]["text"].ToString() };
                             }
                             else if (text_type == "plain_text")
                             {
-                                btext.Text = (TextObject)obj["text"]["text"].ToString();
+                                btext.Text = obj["text"]["text"].ToString();
                             }
 
                             blocks.Add(btext);
